@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Rhino.DocObjects;
 
-namespace ChonkRhino8;
+namespace Converter;
 #region
 /// <summary>
 /// Central lists of object types; the quantity sets are meant as subsets of implementedObjectTypes,

@@ -2,6 +2,7 @@ using Chonk;
 using Chonk.GroupingByDescriptor;
 using Chonk.GroupingByMulti;
 using Rhino;
+using Rhino.Commands;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -55,7 +56,7 @@ namespace ChonkRhino8.IO
         {
             MetaCluster multiDescriptorCreator = new MetaCluster(clusterByDescriptor);
             List<Cluster> clusters = multiDescriptorCreator.Create();
-            IEnumerable<Guid> visualizeInstanceIds = DocumentVisualization.Visualization.AddTextDotsClusters(doc, clusters, clusterByDescriptor);
+            IEnumerable<Guid> visualizeInstanceIds = Visualization.AddTextDotsClusters(doc, clusters, clusterByDescriptor);
             Feedback.Give("Found " + visualizeInstanceIds.Count().ToString() + " instances");
             doc.Views.Redraw();
             IEnumerable<Guid> deletedIds = Replace(doc, clusterByDescriptor, clusters, multiMode, blockReplace);

@@ -55,7 +55,7 @@ namespace ChonkRhino8.IO
             return objectIds.OrderBy(g => g).ToList();
         }
         
-        internal static void SelectGeometries(RhinoDoc doc, IEnumerable<Guid> geometries, string prompt)
+        internal static void SelectGeometries(this RhinoDoc doc, IEnumerable<Guid> geometries, string prompt)
         {
             doc.Objects.Select(geometries);
             

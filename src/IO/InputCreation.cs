@@ -233,7 +233,7 @@ namespace ChonkRhino8.IO
             }
         }
 
-        internal static HashSet<ObjectType> ObjectTypesSelection(ObjectTable objectTableDocument, IEnumerable<Guid> interest)
+        internal static HashSet<ObjectType> ObjectTypesSelection(this ObjectTable objectTableDocument, IEnumerable<Guid> interest)
         {
             // This is a set, so duplicate ids and objects of the same type yield each type once.
             HashSet<ObjectType> relevantObjectTypes = new HashSet<ObjectType>();

@@ -5,7 +5,6 @@ using Eto.Forms;
 using SharedLicensing;
 using PluginUtils.Account;
 using Rhino.UI;
-using PluginUtils.Licensing.DevelopmentTimer;
 using PluginUtils;
 using Rhino;
 

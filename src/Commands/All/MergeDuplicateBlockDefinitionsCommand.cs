@@ -12,7 +12,6 @@ using Rhino.UI;
 using Utils;
 using Utils.Graph;
 using Common = Utils.Common;
-using static Chonk.Log;
 
 namespace ChonkRhino8.Commands.All;
 

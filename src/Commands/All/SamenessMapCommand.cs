@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Utils;
+using Point = Rhino.Geometry.Point;
 
 namespace ChonkRhino8.Commands.All;
 

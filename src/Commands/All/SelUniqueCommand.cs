@@ -45,7 +45,7 @@ public class SelUniqueCommand : ChonkBaseCommand
         }
 
         ClusterByDescriptorCreator
-            input = new(inputIds, objInRhino);
+            input = new(objInRhino, inputIds);
 
         List<ClusterByDescriptor> clusters = input.ClustersByDescriptor;
         IEnumerable<Guid> ids = input.Input.GeometriesDocument
