@@ -6,7 +6,13 @@ using Rhino.Commands;
 
 // The plug-in first: its constructor registers the native library resolver that reading a .3dm needs.
 var plugIn = new ChonkRhinoPlugin8();
-_ = args.Length > 0 ? RhinoDoc.OpenHeadless(args[0]) : RhinoDoc.CreateHeadless(null);
+RhinoDoc doc = args.Length > 0 ? RhinoDoc.OpenHeadless(args[0]) : RhinoDoc.CreateHeadless(null);
+if (doc == null)
+{
+    Console.Error.WriteLine("Cannot read " + args[0]);
+    return 1;
+}
+
 foreach (Type type in plugIn.GetType().Assembly.GetTypes())
 {
     if (type.IsSubclassOf(typeof(Command)) && !type.IsAbstract) Activator.CreateInstance(type);
@@ -19,3 +25,5 @@ while ((line = Console.ReadLine()) != null)
     RhinoApp.RunScript(line, true);
     Console.WriteLine("Command:");
 }
+
+return 0;

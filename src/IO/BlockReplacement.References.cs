@@ -26,10 +26,7 @@ namespace ChonkRhino8.IO
 
         private static void AddReference(RhinoDoc doc, int definitionIndex, Transform xform, Guid replacedId)
         {
-            var attributes = doc.Objects.FindId(replacedId)?.Attributes.Duplicate();
-            // The instance is a new object; it must not take over the replaced object's id.
-            if (attributes != null) attributes.ObjectId = Guid.Empty;
-            doc.Objects.AddInstanceObject(definitionIndex, xform, attributes);
+            doc.Objects.AddInstanceObject(definitionIndex, xform, doc.Objects.FindId(replacedId)?.Attributes);
         }
     }
 }

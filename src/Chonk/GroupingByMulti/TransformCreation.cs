@@ -46,26 +46,31 @@ public static class TransformCreation
             varianceFrom += a.DotProduct(a);
         }
 
-        // The orthogonal matrix closest to the covariance (orthogonal Procrustes); reflections are
-        // not excluded, so a mirrored copy fits as well as a rotated one.
+        // The orthogonal matrix closest to the covariance (orthogonal Procrustes). A rotation is
+        // tried first; a reflection is taken only where no rotation fits, so a mirrored copy is found
+        // and a flat shape that fits either way is not taken as mirrored.
         var svd = covariance.Svd(true);
-        Matrix<double> rotation = svd.U * svd.VT;
-        double scale = allowScale && varianceFrom > 0 ? svd.S.Sum() / varianceFrom : 1.0;
-        Matrix<double> linear = rotation * scale;
-        Vector<double> translation = Vector<double>.Build.DenseOfArray(new[] { centroidTo.X, centroidTo.Y, centroidTo.Z })
-                                     - linear * Vector<double>.Build.DenseOfArray(new[] { centroidFrom.X, centroidFrom.Y, centroidFrom.Z });
-
-        Matrix<double> matrix = Matrix<double>.Build.DenseIdentity(4);
-        matrix.SetSubMatrix(0, 0, linear);
-        matrix.SetSubMatrix(0, 3, translation.ToColumnMatrix());
-        var candidate = new CoordinateSystem(matrix);
-        for (int i = 0; i < from.Count; i++)
+        Vector<double> signs = Vector<double>.Build.DenseOfArray(new[] { 1.0, 1.0, (svd.U * svd.VT).Determinant() });
+        foreach (Vector<double> sign in signs[2] < 0 ? new[] { signs, signs.Map(_ => 1.0) } : new[] { signs })
         {
-            if (candidate.Transform(from[i]).DistanceTo(to[i]) > tolerance) return false;
+            Matrix<double> rotation = svd.U * Matrix<double>.Build.DiagonalOfDiagonalVector(sign) * svd.VT;
+            double scale = allowScale && varianceFrom > 0 ? svd.S.PointwiseMultiply(sign).Sum() / varianceFrom : 1.0;
+            Matrix<double> linear = rotation * scale;
+            Vector<double> translation = Vector<double>.Build.DenseOfArray(new[] { centroidTo.X, centroidTo.Y, centroidTo.Z })
+                                         - linear * Vector<double>.Build.DenseOfArray(new[] { centroidFrom.X, centroidFrom.Y, centroidFrom.Z });
+
+            Matrix<double> matrix = Matrix<double>.Build.DenseIdentity(4);
+            matrix.SetSubMatrix(0, 0, linear);
+            matrix.SetSubMatrix(0, 3, translation.ToColumnMatrix());
+            var candidate = new CoordinateSystem(matrix);
+            if (Enumerable.Range(0, from.Count).All(i => candidate.Transform(from[i]).DistanceTo(to[i]) <= tolerance))
+            {
+                transform = candidate;
+                return true;
+            }
         }
 
-        transform = candidate;
-        return true;
+        return false;
     }
 
     private static Vector3D Centroid(IReadOnlyList<Point3D> points) =>
