@@ -56,5 +56,11 @@ public class MapAndMergeTests
         Assert.Equal(new Point3d(0, 9, 0), topLevel.InstanceXform * Point3d.Origin);
         InstanceObject nested = Assert.Single(doc.InstanceDefinitions.Find("N").GetObjects().OfType<InstanceObject>());
         Assert.Equal("A", nested.InstanceDefinition.Name);
+
+        // A document with a single definition has nothing to merge it with.
+        doc = TestHost.NewDoc();
+        Define("A", Shape(0));
+        output = TestHost.Run("\n", () => Assert.Equal(Result.Cancel, new MergeDuplicateBlockDefinitionsCommand().CommandLogic(doc)));
+        Assert.Contains("There is only one block definition to be evaluated, aborting", output);
     }
 }

@@ -78,5 +78,10 @@ public class SelectionTests
         Assert.Equal(Result.Success, Run(doc, new GrowSelectSimilarCommand().CommandLogic, $"{ids[0]} {ids[1]}\n\n", out string output));
         Assert.Contains("Grew the source selection from 2 to 3 objects and selected 6 objects across 2 similar instances.", output);
         Assert.True(Selected(doc).SetEquals(ids));
+
+        // Without copies of the source there is nothing to grow by.
+        doc.Objects.UnselectAll();
+        Assert.Equal(Result.Failure, Run(doc, new GrowSelectSimilarCommand().CommandLogic, $"{ids[1]} {ids[5]}\n\n", out output));
+        Assert.Contains("No similar instances were found", output);
     }
 }
