@@ -111,8 +111,8 @@ public class ClusterByDescriptorCreator
     {
         Point3D[] points = geometry.DescriptorPoints;
         if (points.Length == 0) return Array.Empty<double>();
-        var centroid = new Point3D(points.Average(p => p.X), points.Average(p => p.Y), points.Average(p => p.Z));
-        return points.Select(p => p.DistanceTo(centroid)).OrderBy(d => d).ToArray();
+        Vector3D centroid = TransformCreation.Centroid(points);
+        return points.Select(p => (p.ToVector3D() - centroid).Length).OrderBy(d => d).ToArray();
     }
 
     private List<ClusterByDescriptor> CreateClusters()

@@ -73,6 +73,6 @@ public static class TransformCreation
         return false;
     }
 
-    private static Vector3D Centroid(IReadOnlyList<Point3D> points) =>
+    internal static Vector3D Centroid(IReadOnlyList<Point3D> points) =>
         new(points.Average(p => p.X), points.Average(p => p.Y), points.Average(p => p.Z));
 }
