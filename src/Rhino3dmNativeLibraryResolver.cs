@@ -78,13 +78,14 @@ internal static class Rhino3dmNativeLibraryResolver
     private static string? RuntimeIdentifier()
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-            return Environment.Is64BitProcess ? "win-x64" : "win-x86";
+            return RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "win-arm64"
+                : Environment.Is64BitProcess ? "win-x64" : "win-x86";
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-            return RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "osx-arm64" : "osx-x64";
+            return RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "osx-arm64" : "osx-x64";
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-            return RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "linux-arm64" : "linux-x64";
+            return RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "linux-arm64" : "linux-x64";
 
         return null;
     }

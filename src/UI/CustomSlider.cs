@@ -114,6 +114,7 @@ public class CustomSlider : Drawable
         var activeRect = new RectangleF(padding, centerY,
             (Value - MinValue) / (float)(MaxValue - MinValue) * (Width - 2 * padding), trackHeight);
         g.FillRectangle(shadowBrush, activeRect);
+        if (Enabled) shadowBrush.Dispose();
 
         var normalizedValue = (Value - MinValue) / (float)(MaxValue - MinValue);
         var handleX = padding + normalizedValue * (Width - 2 * padding);
@@ -126,7 +127,7 @@ public class CustomSlider : Drawable
             {
                 var currentHandleSize = handleSize + i * 2;
                 var currentAlpha = (20 - i * 4) / 100f;
-                var shadow = new SolidBrush(Eto.Drawing.Color.FromArgb(0, 0, 0, (int)(40f * currentAlpha)));
+                using var shadow = new SolidBrush(Eto.Drawing.Color.FromArgb(0, 0, 0, (int)(40f * currentAlpha)));
                 var currentShadowRect = new RectangleF(handleCenter.X - currentHandleSize,
                     handleCenter.Y - currentHandleSize,
                     currentHandleSize * 2, currentHandleSize * 2);

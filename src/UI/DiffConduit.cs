@@ -108,8 +108,9 @@ internal partial class DiffConduit : DisplayConduit
     }
 
     /// <summary>
-    /// The scene box has to cover every drawn object, or the viewport clips them. Moved objects use
-    /// the box of the transformed other geometry. Scaled and changed objects take both versions.
+    /// The scene box has to cover every drawn object, or the viewport clips them. Moved objects take
+    /// the other geometry's box where it was and where it is moved to, which covers every position
+    /// in between. Scaled and changed objects take both versions.
     /// </summary>
     protected override void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
     {
@@ -138,6 +139,7 @@ internal partial class DiffConduit : DisplayConduit
             {
                 var matrix = Convert3dmTransform(item.Transform);
                 var geoBbox = geometry.GetBoundingBox(true);
+                bbox.Union(geoBbox);
                 geoBbox.Transform(matrix);
                 bbox.Union(geoBbox);
             }
@@ -151,6 +153,7 @@ internal partial class DiffConduit : DisplayConduit
             {
                 var matrix = Convert3dmTransform(item.Transform);
                 var geoBbox = geometry.GetBoundingBox(true);
+                bbox.Union(geoBbox);
                 geoBbox.Transform(matrix);
                 bbox.Union(geoBbox);
             }

@@ -7,11 +7,10 @@ namespace ChonkRhino8.UI;
 internal class DiffForm : Form
 {
     /// <summary>
-    /// Static fields, so the last form constructed decides which conduit and document every
-    /// instance drives.
+    /// The conduit and document this form drives.
     /// </summary>
-    private static DiffConduit conduit;
-    private static RhinoDoc doc;
+    private DiffConduit conduit;
+    private RhinoDoc doc;
 
     /// <summary>
     /// Maps 0..100 onto a cosine ease. It gives 0 -&gt; 0, 50 -&gt; 50 and 100 -&gt; 100, and moves
@@ -71,8 +70,7 @@ internal class DiffForm : Form
 
         slider.ValueChanged += (sender, e) =>
         {
-            // Shares lastPercentage across instances, so a new form starts comparing against the
-            // last value instead of 50.
+            // Each form compares against its own last value, starting at 50.
             if (slider.Value != lastPercentage)
             {
                 conduit.Percentage = (int)SymmetricEaseInOut(slider.Value);
@@ -96,7 +94,7 @@ internal class DiffForm : Form
         Content = stackLayout;
     }
 
-    private static int lastPercentage = 50;
+    private int lastPercentage = 50;
 
     /// <summary>
     /// Closing turns the conduit off and redraws every view, so the diff overlay disappears.

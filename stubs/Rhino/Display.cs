@@ -132,12 +132,16 @@ namespace Rhino.Display
         /// <summary>The pipeline of the last redraw; null before the first one.</summary>
         public DisplayPipeline LastFrame { get; private set; }
 
+        /// <summary>The scene box the conduits gave at the last redraw; outside it Rhino clips.</summary>
+        public BoundingBox LastSceneBox { get; private set; }
+
         /// <summary>Runs every enabled conduit, bounding box first, into a fresh pipeline.</summary>
         public void Redraw()
         {
             List<DisplayConduit> conduits = DisplayConduit.EnabledConduits.ToList();
             var box = new CalculateBoundingBoxEventArgs();
             conduits.ForEach(c => c.RunCalculateBoundingBox(box));
+            LastSceneBox = box.BoundingBox;
             var frame = new DisplayPipeline();
             var draw = new DrawEventArgs(frame, ActiveViewport);
             conduits.ForEach(c => c.RunPostDrawObjects(draw));

@@ -2,6 +2,7 @@ using System.Drawing;
 using Chonk.Diff;
 using Chonk.DocumentGeometries;
 using ChonkRhino8.Commands.All;
+using ChonkRhino8.Extensions;
 using ChonkRhino8.UI;
 using Eto.Forms;
 using MathNet.Spatial.Euclidean;
@@ -95,6 +96,8 @@ public class DiffTests
         string other = Write("slider-other.3dm", (id, Poly(0, 0, 1, 0, 1, 3)));
         string model = Write("slider-model.3dm", (id, Poly(10, 0, 11, 0, 11, 3)));
         RunDiff(model, other, out RhinoDoc doc);
+        // The scene box covers the moved object where it was as well as where it is.
+        Assert.Equal(0, doc.Views.ActiveView.LastSceneBox.Min.X, 6);
         var form = EtoPlatformStandIn.OpenWindows.OfType<DiffForm>().Last();
         var slider = (CustomSlider)((StackLayout)form.Content).Items[1].Control;
 
@@ -123,6 +126,14 @@ public class DiffTests
         Assert.Contains("Failed to read the file.", RunDiff(model, text, out _));
         Assert.Contains("couldn't find any differences", RunDiff(model, copy, out _));
         Assert.DoesNotContain(EtoPlatformStandIn.OpenWindows, w => w is DiffForm);
+    }
+
+    [Fact]
+    public void A_reflection_is_told_by_the_determinant_whatever_the_scale_and_axes()
+    {
+        Assert.False(Transform.Rotation(Math.PI, Vector3d.ZAxis, Point3d.Origin).HasReflection());
+        Transform scaledMirror = Transform.Scale(Point3d.Origin, 2) * Transform.Mirror(Point3d.Origin, new Vector3d(1, 1, 0));
+        Assert.True(scaledMirror.HasReflection());
     }
 
     private static DocumentGeometry Geometry(Guid id, string kind, params Point3D[] points) => new(id, points, kind);

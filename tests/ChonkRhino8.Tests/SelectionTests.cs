@@ -75,7 +75,8 @@ public class SelectionTests
         RhinoDoc doc = TestHost.NewDoc();
         Guid[] ids = { Line(doc, 0, 0, 2, 0), Line(doc, 0, 0, 0, 1), Line(doc, 2, 0, 2, 3),
             Line(doc, 10, 0, 12, 0), Line(doc, 10, 0, 10, 1), Line(doc, 12, 0, 12, 3) };
-        Assert.Equal(Result.Success, Run(doc, new GrowSelectSimilarCommand().CommandLogic, $"{ids[0]} {ids[1]}\n\n", out string output));
+        Assert.Equal(Result.Success, Run(doc, new GrowSelectSimilarCommand().CommandLogic, $"Tolerance=0.002\n{ids[0]} {ids[1]}\n\n", out string output));
+        Assert.Equal(0.002, Chonk.Globals.absoluteTolerance);
         Assert.Contains("Grew the source selection from 2 to 3 objects and selected 6 objects across 2 similar instances.", output);
         Assert.True(Selected(doc).SetEquals(ids));
 

@@ -68,6 +68,7 @@ namespace ChonkRhino8.Commands.All
             else
             {
                 Feedback.Give("Chonk couldn't find any differences between the two files. Please be aware that Chonk can only measure differences in a limited set of geometry types.");
+                externalFile.Dispose();
             }
             
             return Result.Success;

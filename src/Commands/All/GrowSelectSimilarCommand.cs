@@ -103,8 +103,10 @@ public class GrowSelectSimilarCommand : ChonkBaseCommand
         go.GeometryFilter = objectTypeFilter;
         go.AddOptionDouble("Tolerance", ref tolerance, "Tolerance");
         go.SetCommandPrompt("Select source objects to grow");
-        // At least two objects are required as the source group.
-        go.GetMultiple(2, 0);
+        // At least two objects are required as the source group; setting the option prompts again.
+        while (go.GetMultiple(2, 0) == GetResult.Option)
+        {
+        }
 
         if (go.CommandResult() != Result.Success)
             return new List<System.Guid>();
