@@ -3,7 +3,7 @@ namespace ChonkRhino8;
 public class ChonkSettings
 {
     /// <summary>
-    /// Not read anywhere in the code shown here.
+    /// Written to the settings file after each command; nothing reads it back.
     /// </summary>
     public double Tolerance { get; set; }
 }
