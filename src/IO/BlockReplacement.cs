@@ -47,15 +47,15 @@ namespace ChonkRhino8.IO
             // Both the original selection and every matched cluster are deleted, since block
             // instances now replace them.
             toRemoveIndexes.AddRange(clusters.SelectMany(c => c.Indexes));
-            IEnumerable<Guid> toDeletedIds = input.Input.GeometriesDocument.SelectByIndexes(toRemoveIndexes).Select(c => c.Id);
-            doc.Objects.Delete(toDeletedIds, true);
-            return toDeletedIds;
+            IEnumerable<Guid> toDeleteIds = input.Input.GeometriesDocument.SelectByIndexes(toRemoveIndexes).Select(c => c.Id);
+            doc.Objects.Delete(toDeleteIds, true);
+            return toDeleteIds;
         }
 
         internal static IEnumerable<Guid> StartReplacing(RhinoDoc doc, ClusterByDescriptorCreator clusterByDescriptor, bool multiMode, bool blockReplace)
         {
-            MetaCluster multiDescriptorCreator = new MetaCluster(clusterByDescriptor);
-            List<Cluster> clusters = multiDescriptorCreator.Create();
+            MetaCluster metaCluster = new MetaCluster(clusterByDescriptor);
+            List<Cluster> clusters = metaCluster.Create();
             IEnumerable<Guid> visualizeInstanceIds = Visualization.AddTextDotsClusters(doc, clusters, clusterByDescriptor);
             Feedback.Give("Found " + visualizeInstanceIds.Count().ToString() + " instances");
             doc.Views.Redraw();

@@ -43,8 +43,8 @@ namespace ChonkRhino8.IO
                     return objectIds;
                 }
                 
-                ObjRef[] resultOject = getObjects.Objects();
-                objectIds.AddRange(resultOject.Select(o => o.ObjectId));
+                ObjRef[] pickedObjects = getObjects.Objects();
+                objectIds.AddRange(pickedObjects.Select(o => o.ObjectId));
                 
                 // The tolerance is written back only after a successful pick, so cancelling leaves
                 // the global value unchanged.

@@ -124,10 +124,10 @@ namespace ChonkRhino8.IO
                 for (int i = 0; i < documentCurves.Count; i++)
                 {
                     RhinoObject documentCurve = documentCurves[i];
-                    Curve curveEdge = (Curve)documentCurve.Geometry;
+                    Curve curveGeometry = (Curve)documentCurve.Geometry;
                     // A document curve is kept only if its exact span count and degree pair occurs
                     // in the selection.
-                    if (degreesBySpanCounts.ContainsKey(curveEdge.SpanCount) && degreesBySpanCounts[curveEdge.SpanCount].Contains(curveEdge.Degree))
+                    if (degreesBySpanCounts.ContainsKey(curveGeometry.SpanCount) && degreesBySpanCounts[curveGeometry.SpanCount].Contains(curveGeometry.Degree))
                     {
                         documentCurvesConstrained.Add(documentCurve);
                     }
@@ -198,18 +198,18 @@ namespace ChonkRhino8.IO
             IEnumerable<Brep> brepsSelection = objectsSelection.Where(o => o.ObjectType == ObjectType.Brep).Select(o => (Brep)o.Geometry);
             // The dictionary is keyed by face count, and each value holds the vertex counts seen
             // with that face count.
-            Dictionary<int, HashSet<int>> visisbleVerticesBySpanCounts = new Dictionary<int, HashSet<int>>();
+            Dictionary<int, HashSet<int>> vertexCountsByFaceCounts = new Dictionary<int, HashSet<int>>();
             foreach (var brepSelection in brepsSelection)
             {
-                int visibleFacesCount = brepSelection.Faces.Count;
-                if (visisbleVerticesBySpanCounts.ContainsKey(visibleFacesCount)) visisbleVerticesBySpanCounts[visibleFacesCount].Add(brepSelection.Vertices.Count);
-                else visisbleVerticesBySpanCounts.Add(visibleFacesCount, new HashSet<int>() { brepSelection.Vertices.Count });
+                int faceCount = brepSelection.Faces.Count;
+                if (vertexCountsByFaceCounts.ContainsKey(faceCount)) vertexCountsByFaceCounts[faceCount].Add(brepSelection.Vertices.Count);
+                else vertexCountsByFaceCounts.Add(faceCount, new HashSet<int>() { brepSelection.Vertices.Count });
             }
             bool constrainType;
             // As with curves, filtering happens only when the selection has several face counts or
             // several vertex counts for one face count.
-            if (visisbleVerticesBySpanCounts.Keys.Count != 1) constrainType = true;
-            else constrainType = visisbleVerticesBySpanCounts.First().Value.Count > 1;
+            if (vertexCountsByFaceCounts.Keys.Count != 1) constrainType = true;
+            else constrainType = vertexCountsByFaceCounts.First().Value.Count > 1;
             var documentBreps = objectTableDocument.GetObjectList(ObjectType.Brep).ToList();
             if (constrainType)
             {
@@ -217,10 +217,10 @@ namespace ChonkRhino8.IO
                 for (int i = 0; i < documentBreps.Count; i++)
                 {
                     RhinoObject documentBrep = documentBreps[i];
-                    Brep edge = (Brep)documentBrep.Geometry;
+                    Brep brepGeometry = (Brep)documentBrep.Geometry;
                     // A brep is kept only when its face count and vertex count pair occurs in the
                     // selection.
-                    if (visisbleVerticesBySpanCounts.ContainsKey(edge.Faces.Count) && visisbleVerticesBySpanCounts[edge.Faces.Count].Contains(edge.Vertices.Count))
+                    if (vertexCountsByFaceCounts.ContainsKey(brepGeometry.Faces.Count) && vertexCountsByFaceCounts[brepGeometry.Faces.Count].Contains(brepGeometry.Vertices.Count))
                     {
                         documentBrepsConstrained.Add(documentBrep);
                     }

@@ -100,9 +100,9 @@ public class CustomSlider : Drawable
         float trackHeight = 4;
         float handleSize = 10;
 
-        var shadowColor = Eto.Drawing.Color.FromArgb(0, 122, 255, 255);
+        var activeColor = Eto.Drawing.Color.FromArgb(0, 122, 255, 255);
 
-        var shadowBrush = Enabled ? new SolidBrush(shadowColor) : Brushes.GhostWhite;
+        var activeBrush = Enabled ? new SolidBrush(activeColor) : Brushes.GhostWhite;
         var handleBrush = Enabled ? Brushes.White : Brushes.GhostWhite;
 
         var centerY = Height / 2 - trackHeight / 2;
@@ -113,8 +113,8 @@ public class CustomSlider : Drawable
         // the geometry.
         var activeRect = new RectangleF(padding, centerY,
             (Value - MinValue) / (float)(MaxValue - MinValue) * (Width - 2 * padding), trackHeight);
-        g.FillRectangle(shadowBrush, activeRect);
-        if (Enabled) shadowBrush.Dispose();
+        g.FillRectangle(activeBrush, activeRect);
+        if (Enabled) activeBrush.Dispose();
 
         var normalizedValue = (Value - MinValue) / (float)(MaxValue - MinValue);
         var handleX = padding + normalizedValue * (Width - 2 * padding);

@@ -29,15 +29,15 @@ internal partial class DiffConduit : DisplayConduit
         // Added objects exist only in the open model and are drawn blue. Removed objects exist
         // only in the other file and are drawn red. Ids are assumed to resolve in their own
         // document.
-        foreach (var k in Diff.Added)
+        foreach (var id in Diff.Added)
         {
-            var internalObject = DocInternal.Objects.FindId(k);
+            var internalObject = DocInternal.Objects.FindId(id);
             DrawTransformedGeometry(e, internalObject.Geometry, Transform.Identity, System.Drawing.Color.Blue, true);
         }
 
-        foreach (var k in Diff.Removed)
+        foreach (var id in Diff.Removed)
         {
-            var externalObject = DocExternal.Objects.FindId(k);
+            var externalObject = DocExternal.Objects.FindId(id);
             DrawTransformedGeometry(e, externalObject.Geometry, Transform.Identity, System.Drawing.Color.Red, false);
         }
 

@@ -78,8 +78,8 @@ namespace ChonkRhino8.Commands.All
                 // The cluster is rebuilt around the chosen reference ids against all document
                 // geometries.
                 ClusterByDescriptorCreator clusterByDescriptor = new(allDocumentGeometries, ids);
-                IEnumerable<Guid> replaceedIds = BlockReplacement.StartReplacing(doc, clusterByDescriptor, false, false);
-                idsReplaced.UnionWith(replaceedIds);
+                IEnumerable<Guid> replacedIds = BlockReplacement.StartReplacing(doc, clusterByDescriptor, false, false);
+                idsReplaced.UnionWith(replacedIds);
             }
             
             return Result.Success;

@@ -29,15 +29,15 @@ public class BlockReplaceCommand : ChonkBaseCommand
             return Result.Failure;
         }
 
-        ClusterByDescriptorCreator createUserInput =
+        ClusterByDescriptorCreator userInput =
             InputCreation.CreateInput(doc, referenceObjectIds);
 
-        if (createUserInput == null)
+        if (userInput == null)
         {
             return Result.Failure;
         }
         
-        BlockReplacement.StartReplacing(doc, createUserInput, false, true);
+        BlockReplacement.StartReplacing(doc, userInput, false, true);
         
         return Result.Success;
     }

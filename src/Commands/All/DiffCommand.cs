@@ -29,15 +29,15 @@ namespace ChonkRhino8.Commands.All
             CommandUtils.GetTolerance(doc);
             
             //Open file dialog
-            string externalFileDir = SelectRhinoFile(doc);
+            string externalFilePath = SelectRhinoFile(doc);
             // SelectRhinoFile returns an empty string both on cancel and when the current file is
             // chosen; it has already reported the reason.
-            if(externalFileDir == string.Empty)
+            if(externalFilePath == string.Empty)
             {
                 return Result.Failure;
             }
             
-            File3dm externalFile = File3dm.Read(externalFileDir);
+            File3dm externalFile = File3dm.Read(externalFilePath);
             if(externalFile == null)
             {
                 Feedback.Give("Failed to read the file.");
