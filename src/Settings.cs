@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Rhino.DocObjects;
 
 namespace Converter;
-#region
+
 /// <summary>
 /// Central lists of object types; the quantity sets are meant as subsets of implementedObjectTypes,
 /// and lookups go by exact ObjectType value, so combined flag values never match.
@@ -44,4 +44,3 @@ internal static class Settings
         ObjectType.Mesh
     };
 }
-#endregion

@@ -57,7 +57,7 @@ namespace ChonkRhino8.IO
             MetaCluster metaCluster = new MetaCluster(clusterByDescriptor);
             List<Cluster> clusters = metaCluster.Create();
             IEnumerable<Guid> visualizeInstanceIds = Visualization.AddTextDotsClusters(doc, clusters, clusterByDescriptor);
-            Feedback.Give("Found " + visualizeInstanceIds.Count().ToString() + " instances");
+            Feedback.Give("Found " + visualizeInstanceIds.Count() + " instances");
             doc.Views.Redraw();
             IEnumerable<Guid> deletedIds = Replace(doc, clusterByDescriptor, clusters, multiMode, blockReplace);
             // The text dots are removed only after Replace, so they stay visible while the user

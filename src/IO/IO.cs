@@ -116,7 +116,7 @@ namespace ChonkRhino8.IO
         internal static void AddDebugPlane(RhinoDoc doc, Plane plane)
         {
             // Axis lengths 1, 0.5 and 0.25 tell X, Y and Z apart in the view.
-            doc.Objects.AddLine(new Line(plane.Origin, plane.XAxis, 1F));
+            doc.Objects.AddLine(new Line(plane.Origin, plane.XAxis, 1));
             doc.Objects.AddLine(new Line(plane.Origin, plane.YAxis, 0.5));
             doc.Objects.AddLine(new Line(plane.Origin, plane.ZAxis, 0.25));    
         }

@@ -136,9 +136,8 @@ public class CustomSlider : Drawable
                 g.FillEllipse(shadow, currentShadowRect);
             }
 
-        Brush handleColor = handleBrush;
         var handleRect = new RectangleF(handleCenter.X - handleSize, handleCenter.Y - handleSize,
             handleSize * 2, handleSize * 2);
-        g.FillEllipse(handleColor, handleRect);
+        g.FillEllipse(handleBrush, handleRect);
     }
 }

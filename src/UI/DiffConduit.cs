@@ -102,7 +102,7 @@ internal partial class DiffConduit : DisplayConduit
         }
     }
 
-    private Rhino.Geometry.GeometryBase GetExternalGeometry(Guid id)
+    private GeometryBase GetExternalGeometry(Guid id)
     {
         return DocExternal.Objects.FindId(id).Geometry;
     }

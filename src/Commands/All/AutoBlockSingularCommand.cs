@@ -67,7 +67,7 @@ namespace ChonkRhino8.Commands.All
                 
                 // Checked after unselecting so the previous proposal's selection is cleared even
                 // when the user stops.
-                if (BlockReplacement.exit == true)
+                if (BlockReplacement.exit)
                 {
                     break;
                 }

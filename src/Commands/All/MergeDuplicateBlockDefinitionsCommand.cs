@@ -34,7 +34,7 @@ public class MergeDuplicateBlockDefinitionsCommand: ChonkBaseCommand
         // Linked, external and deleted definitions are excluded, so they are never merged or
         // modified.
         InstanceDefinition[] instanceDefinitions = doc.InstanceDefinitions
-            .Where(id =>!id.IsReference && !id.IsTenuous && !id.IsReference && !id.IsDeleted)
+            .Where(definition => !definition.IsReference && !definition.IsTenuous && !definition.IsDeleted)
             .ToArray();
          if (doc.InstanceDefinitions.Count != instanceDefinitions.Length)
          {
@@ -55,7 +55,7 @@ public class MergeDuplicateBlockDefinitionsCommand: ChonkBaseCommand
         }
         // Sorting by name fixes which definition survives. With two duplicates named "A" and "B",
         // "A" is kept.
-        var instanceDefinitionsSorted = instanceDefinitions.OrderBy(id => id.Name);
+        var instanceDefinitionsSorted = instanceDefinitions.OrderBy(definition => definition.Name);
         // Definitions holding object types the conversion cannot handle are dropped before
         // comparison.
         var selectedInstanceDefinitions = FilterParsableDefinitions(doc, instanceDefinitionsSorted).ToList();
