@@ -56,13 +56,13 @@ namespace ChonkRhino8.IO
         {
             MetaCluster metaCluster = new MetaCluster(clusterByDescriptor);
             List<Cluster> clusters = metaCluster.Create();
-            IEnumerable<Guid> visualizeInstanceIds = Visualization.AddTextDotsClusters(doc, clusters, clusterByDescriptor);
-            Feedback.Give("Found " + visualizeInstanceIds.Count() + " instances");
+            IEnumerable<Guid> textDotIds = Visualization.AddTextDotsClusters(doc, clusters, clusterByDescriptor);
+            Feedback.Give("Found " + textDotIds.Count() + " instances");
             doc.Views.Redraw();
             IEnumerable<Guid> deletedIds = Replace(doc, clusterByDescriptor, clusters, multiMode, blockReplace);
             // The text dots are removed only after Replace, so they stay visible while the user
             // picks a point and a name.
-            doc.Objects.Delete(visualizeInstanceIds, true);
+            doc.Objects.Delete(textDotIds, true);
             doc.Views.Redraw();
             return deletedIds;
         }

@@ -128,14 +128,14 @@ namespace ChonkRhino8.IO
         {
             List<Guid> dots = new List<Guid>();
             
-            Guid t = doc.Objects.AddTextDot("0", clusterByDescriptor.Input.GeometriesDocument[clusterByDescriptor.Input.InputGeometryIndexes[0]].DescriptorPoints[0].ToRhinoPoint());
-            dots.Add(t);
+            Guid dotId = doc.Objects.AddTextDot("0", clusterByDescriptor.Input.GeometriesDocument[clusterByDescriptor.Input.InputGeometryIndexes[0]].DescriptorPoints[0].ToRhinoPoint());
+            dots.Add(dotId);
             
             for (int i = 0; i < clusters.Count; i++)
             {
                 Point3d p = clusterByDescriptor.Input.GeometriesDocument[clusters[i].Indexes[0]].DescriptorPoints[0].ToRhinoPoint();
-                t = doc.Objects.AddTextDot((i+1).ToString(), p);
-                dots.Add(t);
+                dotId = doc.Objects.AddTextDot((i+1).ToString(), p);
+                dots.Add(dotId);
             }
             
             return dots;
